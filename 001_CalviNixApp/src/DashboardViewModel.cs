@@ -1,0 +1,58 @@
+using System.Collections.Generic;
+using System.Text.Json;
+using Avalonia;
+using Avalonia.Media;
+using CalviNix.Core.Models;
+using CalviNix.Core.Services;
+
+namespace CalviNix.App;
+
+/// <summary>Stat 카드에 들어갈 단일 항목.</summary>
+public sealed record StatCardItem(
+    Geometry Icon,
+    IBrush AccentColor,
+    IBrush AccentBg,
+    string Title,
+    string Value,
+    string Hint,
+    IReadOnlyList<double> Spark);
+
+/// <summary>TopWords 칩 항목. Top = 금색 강조.</summary>
+public sealed record WordTagItem(
+    string Word,
+    IBrush Foreground,
+    IBrush Background,
+    IBrush BorderBrush)
+{
+    public static WordTagItem Make(string word, bool isTop)
+    {
+        if (!isTop)
+        {
+            // Plain chips use white at 0.05 fill and 0.08 border opacity, so only a faint outline
+            // sets them apart.
+            return new WordTagItem(
+                Word: word,
+                Foreground: BrushFromHex.Of("#D9D3E2"),
+                Background: new SolidColorBrush(Colors.White, 0.05),
+                BorderBrush: new SolidColorBrush(Colors.White, 0.08));
+        }
+        // Top chips tint the fill and border with the same gold as the text, at 0.14 and 0.35
+        // opacity. The hex is written three times, so change all three together.
+        return new WordTagItem(
+            Word: word,
+            Foreground: BrushFromHex.Of("#FFB800"),
+            Background: new SolidColorBrush(Color.Parse("#FFB800"), 0.14),
+            BorderBrush: new SolidColorBrush(Color.Parse("#FFB800"), 0.35));
+    }
+}
+
+/// <summary>카테고리 분포 슬라이스 (도넛 + 범례).</summary>
+public sealed record CategorySliceItem(
+    Geometry Icon,
+    IBrush Color,
+    string Label,
+    string PercentLabel,
+    double Fraction);
+
+/// <summary>시간대별 활동 (Day Heat) 셀.</summary>
+public sealed record HeatCellItem(IBrush Color, string Tooltip);
