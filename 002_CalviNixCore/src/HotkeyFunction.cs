@@ -42,10 +42,16 @@ namespace CalviNix.Core
         None,
 
         /// <summary>Начать запись.</summary>
-        BeginRecording,
+        StartRecording,
 
-        /// <summary>Остановить запись.</summary>
-        EndRecording,
+        /// <summary>Второй тап: запись продолжается без удержания.</summary>
+        ConfirmSticky,
+
+        /// <summary>Остановить запись и обработать её.</summary>
+        FinishRecording,
+
+        /// <summary>Отменить запись без обработки (одиночный короткий тап).</summary>
+        CancelRecording,
     }
 
     /// <summary>Результат обработки хоткея: что сделать слою записи и что делать с таймером двойного нажатия.</summary>
@@ -55,8 +61,8 @@ namespace CalviNix.Core
     [StructLayout(LayoutKind.Auto)]
     public readonly record struct HotkeyResult(
         HotkeyEffect Effect,
-        bool ArmDoubleTapTimer,
-        bool CancelDoubleTapTimer)
+        bool ArmDoubleTapTimer = false,
+        bool CancelDoubleTapTimer = false)
     {
         /// <summary>Ничего не делать, таймеры не трогать.</summary>
         public static readonly HotkeyResult Nothing = new(HotkeyEffect.None, ArmDoubleTapTimer: false, CancelDoubleTapTimer: false);

@@ -34,7 +34,7 @@ public sealed class HotkeyStateMachine
                 _mode = Mode.ToggleSticky;
                 _keyDownAt = nowSec;
                 CurrentRecordingWasHold = false;
-                return new HotkeyResult(HotkeyEffect.ConfirmSticky, ArmCancelTimer: true);
+                return new HotkeyResult(HotkeyEffect.ConfirmSticky, CancelDoubleTapTimer: true);
             case Mode.ToggleSticky:
                 _mode = Mode.None;
                 IsRecording = false;
