@@ -4,8 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform;
-using CalviNix.Core.Logging;
-using CalviNix.Core.Services;
 
 namespace CalviNix.App;
 

@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Media;
-using CalviNix.Core.Models;
-using CalviNix.Core.Services;
 
 namespace CalviNix.App;
 
@@ -56,3 +54,40 @@ public sealed record CategorySliceItem(
 
 /// <summary>시간대별 활동 (Day Heat) 셀.</summary>
 public sealed record HeatCellItem(IBrush Color, string Tooltip);
+
+/// <summary>One history row: category badge, single-line text, time and word count.</summary>
+/// <param name="Index">Id of the history entry (the row's Tag).</param>
+/// <param name="IconBrush">Badge background behind the category icon.</param>
+/// <param name="Title">The text on one line.</param>
+/// <param name="Preview">Time of the dictation, HH:mm.</param>
+/// <param name="CharCountLabel">Word count label; empty for a failed entry.</param>
+/// <param name="FullText">The entry's text as stored.</param>
+/// <param name="IsFailed">The entry is not Ok.</param>
+public sealed record HistoryItem(
+    long Index,
+    Geometry IconGeometry,
+    IBrush IconForeground,
+    IBrush IconBrush,
+    string Title,
+    string Preview,
+    string CharCountLabel,
+    string FullText,
+    bool IsFailed);
+
+/// <summary>The history rows of one day under its title.</summary>
+public sealed record HistoryGroupItem(string Label, IReadOnlyList<HistoryItem> Items);
+
+/// <summary>One plan card on the premium page, with its promo-adjusted prices.</summary>
+public sealed record PlanItem(
+    string Id,
+    string Title,
+    string Discount,
+    string CrossedOut,
+    string Price,
+    string PerWeek,
+    string Badge,
+    bool Selected,
+    IBrush SelectedCardBrush,
+    IBrush SelectedBorderBrush,
+    IBrush CheckBrush,
+    IBrush PriceBrush);

@@ -45,8 +45,8 @@ public partial class MainWindow : Window
                 VerticalAlignment = VerticalAlignment.Top
             };
             // Sourceless bindings use the card's inherited DataContext, which must expose
-            // AccentBrush, IconData, IconBrush, Label, Value and Detail.
-            iconHost.Bind(Border.BackgroundProperty, new Binding("AccentBrush"));
+            // AccentBg, Icon, AccentColor, Title, Value and Hint (StatCardItem).
+            iconHost.Bind(Border.BackgroundProperty, new Binding(nameof(StatCardItem.AccentBg)));
             row.Children.Add(iconHost);
 
             var icon = new PathIcon
@@ -56,8 +56,8 @@ public partial class MainWindow : Window
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            icon.Bind(PathIcon.DataProperty, new Binding("IconData"));
-            icon.Bind(TemplatedControl.ForegroundProperty, new Binding("IconBrush"));
+            icon.Bind(PathIcon.DataProperty, new Binding(nameof(StatCardItem.Icon)));
+            icon.Bind(TemplatedControl.ForegroundProperty, new Binding(nameof(StatCardItem.AccentColor)));
             iconHost.Child = icon;
 
             var texts = new StackPanel
@@ -72,7 +72,7 @@ public partial class MainWindow : Window
                 FontSize = 12,
                 Foreground = new ImmutableSolidColorBrush(0xFF9A93A8)
             };
-            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            label.Bind(TextBlock.TextProperty, new Binding(nameof(StatCardItem.Title)));
             texts.Children.Add(label);
 
             var value = new TextBlock
@@ -81,7 +81,7 @@ public partial class MainWindow : Window
                 FontWeight = FontWeight.Bold,
                 Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF)
             };
-            value.Bind(TextBlock.TextProperty, new Binding("Value"));
+            value.Bind(TextBlock.TextProperty, new Binding(nameof(StatCardItem.Value)));
             texts.Children.Add(value);
 
             var detail = new TextBlock
@@ -90,10 +90,10 @@ public partial class MainWindow : Window
                 Foreground = new ImmutableSolidColorBrush(0xFF6E6880),
                 TextWrapping = TextWrapping.Wrap
             };
-            detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
-            // Collapsed when Detail is null or empty, so the texts panel's 2-pixel spacing is not
+            detail.Bind(TextBlock.TextProperty, new Binding(nameof(StatCardItem.Hint)));
+            // Collapsed when Hint is null or empty, so the texts panel's 2-pixel spacing is not
             // added for a missing note.
-            detail.Bind(Visual.IsVisibleProperty, new Binding("Detail") { Converter = StringConverters.IsNotNullOrEmpty });
+            detail.Bind(Visual.IsVisibleProperty, new Binding(nameof(StatCardItem.Hint)) { Converter = StringConverters.IsNotNullOrEmpty });
             texts.Children.Add(detail);
 
             return card;

@@ -7,20 +7,20 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Markup.Xaml;
-using CalviNix.App.ViewModels;
 
 namespace CalviNix.App;
 
 public partial class MainWindow : Window
 {
-    public MainWindow() : this(AppRuntime.ResolveShellViewModel())
+    public MainWindow() : this(AppServices.Create())
     {
     }
 
-    public MainWindow(ShellViewModel viewModel)
+    public MainWindow(AppServices services)
     {
         InitializeComponent();
-        DataContext = viewModel;
+        _svc = services;
+        InitializeShell();
     }
 
     private Control BuildStatCard()
@@ -54,7 +54,7 @@ public partial class MainWindow : Window
         Grid.SetColumn(label, 0);
         // These bindings name no source, so they resolve against whatever DataContext the card
         // inherits where it is placed.
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding(nameof(StatCardItem.Title)));
         header.Children.Add(label);
 
         var iconBadge = new Border
@@ -64,7 +64,7 @@ public partial class MainWindow : Window
             CornerRadius = new CornerRadius(9)
         };
         Grid.SetColumn(iconBadge, 1);
-        iconBadge.Bind(Border.BackgroundProperty, new Binding("IconBackground"));
+        iconBadge.Bind(Border.BackgroundProperty, new Binding(nameof(StatCardItem.AccentBg)));
         header.Children.Add(iconBadge);
 
         var icon = new PathIcon
@@ -74,8 +74,8 @@ public partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        icon.Bind(PathIcon.DataProperty, new Binding("IconData"));
-        icon.Bind(PathIcon.ForegroundProperty, new Binding("IconForeground"));
+        icon.Bind(PathIcon.DataProperty, new Binding(nameof(StatCardItem.Icon)));
+        icon.Bind(PathIcon.ForegroundProperty, new Binding(nameof(StatCardItem.AccentColor)));
         iconBadge.Child = icon;
 
         var value = new TextBlock
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
             FontWeight = FontWeight.Bold,
             Foreground = new ImmutableSolidColorBrush(0xFFFFFFFFu)
         };
-        value.Bind(TextBlock.TextProperty, new Binding("Value"));
+        value.Bind(TextBlock.TextProperty, new Binding(nameof(StatCardItem.Value)));
         content.Children.Add(value);
 
         var detail = new TextBlock
@@ -92,10 +92,10 @@ public partial class MainWindow : Window
             FontSize = 11,
             Foreground = new ImmutableSolidColorBrush(0xFF6E6880u)
         };
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
-        // A null or empty Detail hides the note instead of leaving a blank line. The text and its
-        // visibility both read the same Detail property.
-        detail.Bind(Visual.IsVisibleProperty, new Binding("Detail") { Converter = StringConverters.IsNotNullOrEmpty });
+        detail.Bind(TextBlock.TextProperty, new Binding(nameof(StatCardItem.Hint)));
+        // A null or empty Hint hides the note instead of leaving a blank line. The text and its
+        // visibility both read the same Hint property.
+        detail.Bind(Visual.IsVisibleProperty, new Binding(nameof(StatCardItem.Hint)) { Converter = StringConverters.IsNotNullOrEmpty });
         content.Children.Add(detail);
 
         return card;

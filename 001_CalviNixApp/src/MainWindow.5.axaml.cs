@@ -5,8 +5,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
-using CalviNix.Core.Models;
-using CalviNix.Core.Services;
 using CalviNix.Platform.Windows;
 using static CalviNix.Platform.Windows.Win32;
 
@@ -14,18 +12,18 @@ namespace CalviNix.App;
 
 public partial class MainWindow : Window
 {
-    private void BuildHistory()
+    private void BuildPlanTemplate()
     {
         // The item argument is unused. Every per-item value comes through bindings on the card's
         // DataContext, so a reused card picks up its new item.
-        var factory = new FuncDataTemplate<CalviNix.Core.Models.Interaction>((item, _) =>
+        var factory = new FuncDataTemplate<PlanItem>((item, _) =>
         {
             // Tag carries the item's Id so the shared click handler can tell which card was
             // pressed. Zero padding lets the inner border fill the whole button.
             var button = new Button
             {
                 Classes = { "histrow" },
-                [!Button.TagProperty] = new Avalonia.Data.Binding(nameof(CalviNix.Core.Models.Interaction.Id)),
+                [!Button.TagProperty] = new Avalonia.Data.Binding(nameof(PlanItem.Id)),
                 HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch,
                 HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Stretch,
                 Padding = new Thickness(0),
@@ -37,8 +35,8 @@ public partial class MainWindow : Window
             {
                 CornerRadius = new CornerRadius(10),
                 Padding = new Thickness(11, 8, 11, 8),
-                [!Border.BackgroundProperty] = new Avalonia.Data.Binding(nameof(CalviNix.Core.Models.Interaction.CardBackground)),
-                [!Border.BorderBrushProperty] = new Avalonia.Data.Binding(nameof(CalviNix.Core.Models.Interaction.CardBorder)),
+                [!Border.BackgroundProperty] = new Avalonia.Data.Binding(nameof(PlanItem.SelectedCardBrush)),
+                [!Border.BorderBrushProperty] = new Avalonia.Data.Binding(nameof(PlanItem.SelectedBorderBrush)),
                 BorderThickness = new Thickness(1)
             };
             // The outer columns size to their content and the star column takes the rest, so the
@@ -59,15 +57,15 @@ public partial class MainWindow : Window
                 BorderThickness = new Thickness(1.6)
             };
             Grid.SetColumn(statusStack, 0);
-            statusStack.Bind(Border.BorderBrushProperty, new Avalonia.Data.Binding(nameof(CalviNix.Core.Models.Interaction.StatusDotOpenBrush)));
-            // The ring always shows in the bound brush. The filled dot appears only while IsToken
+            statusStack.Bind(Border.BorderBrushProperty, new Avalonia.Data.Binding(nameof(PlanItem.CheckBrush)));
+            // The ring always shows in the bound brush. The filled dot appears only while Selected
             // is true.
             statusStack.Child = new Avalonia.Controls.Shapes.Ellipse
             {
                 Width = 8,
                 Height = 8,
                 Fill = new Avalonia.Media.Immutable.ImmutableSolidColorBrush(0xFFFFB800),
-                [!Avalonia.Visual.IsVisibleProperty] = new Avalonia.Data.Binding(nameof(CalviNix.Core.Models.Interaction.IsToken))
+                [!Avalonia.Visual.IsVisibleProperty] = new Avalonia.Data.Binding(nameof(PlanItem.Selected))
             };
             grid.Children.Add(statusStack);
             var leftStack = new StackPanel
@@ -86,9 +84,9 @@ public partial class MainWindow : Window
                 FontSize = 13,
                 FontWeight = Avalonia.Media.FontWeight.SemiBold,
                 Foreground = Avalonia.Media.Brushes.White,
-                [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(CalviNix.Core.Models.Interaction.TaskName))
+                [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(PlanItem.Title))
             });
-            // Hidden when TokenText is null or empty, so no empty pill is drawn. Alpha 0x2E is
+            // Hidden when Discount is null or empty, so no empty pill is drawn. Alpha 0x2E is
             // about 18% (46/255) of the same green the label uses at full opacity.
             topRow.Children.Add(new Border
             {
@@ -96,13 +94,13 @@ public partial class MainWindow : Window
                 Padding = new Thickness(6, 1, 6, 1),
                 Background = new Avalonia.Media.Immutable.ImmutableSolidColorBrush(0x2E34C759),
                 VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-                [!Avalonia.Visual.IsVisibleProperty] = new Avalonia.Data.Binding(nameof(CalviNix.Core.Models.Interaction.TokenText)) { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty },
+                [!Avalonia.Visual.IsVisibleProperty] = new Avalonia.Data.Binding(nameof(PlanItem.Discount)) { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty },
                 Child = new TextBlock
                 {
                     FontSize = 10,
                     FontWeight = Avalonia.Media.FontWeight.Bold,
                     Foreground = new Avalonia.Media.Immutable.ImmutableSolidColorBrush(0xFF34C759),
-                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(CalviNix.Core.Models.Interaction.TokenText))
+                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(PlanItem.Discount))
                 }
             });
             leftStack.Children.Add(topRow);
@@ -119,15 +117,15 @@ public partial class MainWindow : Window
                 Foreground = new Avalonia.Media.Immutable.ImmutableSolidColorBrush(0xFF736C82u),
                 TextDecorations = Avalonia.Media.TextDecorations.Strikethrough,
                 VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-                [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(CalviNix.Core.Models.Interaction.LeftStrikethrough)),
-                [!Avalonia.Visual.IsVisibleProperty] = new Avalonia.Data.Binding(nameof(CalviNix.Core.Models.Interaction.LeftStrikethrough)) { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty }
+                [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(PlanItem.CrossedOut)),
+                [!Avalonia.Visual.IsVisibleProperty] = new Avalonia.Data.Binding(nameof(PlanItem.CrossedOut)) { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty }
             });
             secondaryStrip.Children.Add(new TextBlock
             {
                 FontSize = 13,
                 FontWeight = Avalonia.Media.FontWeight.Bold,
-                [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(CalviNix.Core.Models.Interaction.RightPrimary)) { Mode = BindingMode.OneWay },
-                [!TextBlock.ForegroundProperty] = new Avalonia.Data.Binding(nameof(CalviNix.Core.Models.Interaction.RightPrimaryBrush)),
+                [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(PlanItem.Price)) { Mode = BindingMode.OneWay },
+                [!TextBlock.ForegroundProperty] = new Avalonia.Data.Binding(nameof(PlanItem.PriceBrush)),
                 VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
             });
             leftStack.Children.Add(secondaryStrip);
@@ -145,7 +143,7 @@ public partial class MainWindow : Window
                 FontWeight = Avalonia.Media.FontWeight.Bold,
                 Foreground = Avalonia.Media.Brushes.White,
                 HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
-                [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(CalviNix.Core.Models.Interaction.RightSecondary))
+                [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(PlanItem.PerWeek))
             });
             // The brand brush is looked up once, when the card is built, so later resource changes
             // do not reach existing cards. A missing or non-brush resource leaves the tag without
@@ -156,13 +154,13 @@ public partial class MainWindow : Window
                 Padding = new Thickness(7, 2, 7, 2),
                 Background = this.FindResource("BrandGradient") as Avalonia.Media.IBrush,
                 HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
-                [!Avalonia.Visual.IsVisibleProperty] = new Avalonia.Data.Binding(nameof(CalviNix.Core.Models.Interaction.CalendarIndicator)) { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty },
+                [!Avalonia.Visual.IsVisibleProperty] = new Avalonia.Data.Binding(nameof(PlanItem.Badge)) { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty },
                 Child = new TextBlock
                 {
                     FontSize = 9,
                     FontWeight = Avalonia.Media.FontWeight.Bold,
                     Foreground = new Avalonia.Media.Immutable.ImmutableSolidColorBrush(0xFF1A1206),
-                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(CalviNix.Core.Models.Interaction.CalendarIndicator))
+                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(PlanItem.Badge))
                 }
             });
             grid.Children.Add(rightStack);
@@ -171,6 +169,6 @@ public partial class MainWindow : Window
             return button;
         });
 
-        HistoryList.ItemTemplate = factory;
+        PlansList.ItemTemplate = factory;
     }
 }

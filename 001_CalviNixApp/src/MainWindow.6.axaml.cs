@@ -4,12 +4,7 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using System.Net.Http;
 using CalviNix.Core;
-using CalviNix.Core.Infrastructure;
-using CalviNix.Core.Interfaces.UI;
 using CalviNix.Platform.Windows;
-using CalviNix.App.Services;
-using CalviNix.App.ViewModels;
-using CalviNix.Core.Services;
 
 namespace CalviNix.App
 {

@@ -739,9 +739,7 @@ namespace CalviNix.App
                 var invoice = await this._svc.Subscriptions.CreateAsync(
                     token,
                     planId,
-                    recurring: true,
-                    savedPaymentMethodId: null,
-                    embeddedCheckout: false);
+                    autoRenew: true);
                 var paymentUrl = invoice.PaymentUrl;
 
                 if (paymentUrl is { Length: > 0 })

@@ -66,7 +66,7 @@ public partial class MainWindow : Window
             var mode = _svc.Settings.ModelMode;
             // CancellationToken.None means a retry cannot be cancelled once started; it ends only
             // when the pipeline returns or throws.
-            var outcome = await _svc.Pipeline.RunAsync(clip, mode, CancellationToken.None, allowPunctuation: false, allowLlm: true);
+            var outcome = await _svc.Pipeline.RunAsync(clip, mode, CancellationToken.None);
 
             _svc.Analytics.Track("retry_result",
                 new Dictionary<string, object> { ["status"] = outcome.Status.ToString(), ["ok"] = outcome.IsOk, ["backend"] = outcome.Diag?.Backend });
