@@ -193,7 +193,7 @@ public partial class MainWindow
     /// Puts the text on the clipboard and pastes it into the foreground window with Ctrl+V. With this
     /// app in front, no focused window, or no user32, the text stays on the clipboard with a nudge.
     /// </summary>
-    private async Task InjectResultAsync(string text)
+    internal async Task InjectResultAsync(string text)
     {
         var now = NowSec;
         if (!_injectionGuard.ShouldInject(text, now))

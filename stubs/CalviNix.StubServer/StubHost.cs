@@ -584,6 +584,11 @@ public static class StubHost
             {
                 u = s.ByToken(Bearer(r));
                 if (u is null) return Error(401, "unauthorized", "Войдите заново");
+                if (s.SttFailures > 0)
+                {
+                    s.SttFailures--;
+                    return Error(503, "stt_unavailable", "Сервер распознавания перегружен");
+                }
                 var sub = u.Subscription is { } x && x.IsActive(Now) ? x : null;
                 if (sub is not null && sub.DailyUsed >= sub.DailyLimit && u.Balance <= 0)
                     return Results.Json(new
@@ -657,6 +662,7 @@ public static class StubHost
         app.MapPost("/stub/sms-down", (bool down) => { lock (s.Lock) s.SmsDown = down; return Results.Ok(); });
         app.MapPost("/stub/min-version", (string windows) => { lock (s.Lock) s.MinWindowsVersion = windows; return Results.Ok(); });
         app.MapPost("/stub/stt-backend", (string? url) => { lock (s.Lock) s.AssignedSttUrl = url; return Results.Ok(); });
+        app.MapPost("/stub/stt-fail", (int count) => { lock (s.Lock) s.SttFailures = count; return Results.Ok(); });
         app.MapPost("/stub/onboarding-offer", async (HttpRequest r) =>
         {
             var b = await Body(r);

@@ -89,6 +89,9 @@ public sealed class StubState
     public string MinWindowsVersion { get; set; } = "0.0.0";
     public bool SmsDown { get; set; }
     public string? AssignedSttUrl { get; set; }
+
+    /// <summary>How many of the next recognition requests answer 503, as a failing STT server would.</summary>
+    public int SttFailures { get; set; }
     public Dictionary<string, object> OnboardingOffer { get; set; } = new()
     {
         ["enabled"] = false, ["variant"] = "intro", ["intro_enabled"] = false, ["intro_price_rub"] = 1,
