@@ -65,6 +65,7 @@ public partial class MainWindow
             AccountLabel.Text = me.User.Phone is { } p ? PhoneFormatter.Format(p) : me.User.Email ?? $"Аккаунт {me.User.Id}";
             SignOutButton.IsVisible = true;
             UpdateSubscriptionCard();
+            UpdateOfferBanner();
             RenderPlans();
             if (WelcomeAttribution.ShouldRelink(me.AttributionLinked, _relinkShown) && !LoginOverlay.IsVisible && !ConfirmOverlay.IsVisible)
             {

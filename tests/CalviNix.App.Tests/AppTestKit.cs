@@ -64,14 +64,16 @@ public static class AppTestKit
 
     /// <summary>The button showing <paramref name="text"/> (a button without a name).</summary>
     public static Button ButtonWithText(Visual root, string text) =>
-        root.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == text);
+        root.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.Content as string == text)
+        ?? throw new InvalidOperationException("no button " + text + " among: " + string.Join(" | ", root.GetVisualDescendants().OfType<Button>().Select(b => b.Content?.ToString())));
 
-    public static async Task Until(Func<bool> condition, int timeoutMs = 20000)
+    public static async Task Until(Func<bool> condition, int timeoutMs = 20000,
+        [CallerArgumentExpression(nameof(condition))] string what = "")
     {
         var sw = Stopwatch.StartNew();
         while (!condition())
         {
-            if (sw.ElapsedMilliseconds > timeoutMs) throw new TimeoutException("condition not met in time");
+            if (sw.ElapsedMilliseconds > timeoutMs) throw new TimeoutException("not met in time: " + what);
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(40);
         }
