@@ -23,7 +23,7 @@ public sealed class AppServices
             ? d
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalviNix");
 
-    private AppServices(string dataDir, string mainBaseUrl, string? microphoneWav)
+    private AppServices(string dataDir, string mainBaseUrl, string? microphoneWav, WhisperModel localModel)
     {
         DataDir = dataDir;
         MainBaseUrl = mainBaseUrl.TrimEnd('/');
@@ -36,7 +36,8 @@ public sealed class AppServices
         Auth = new AuthClient(Http, MainBaseUrl);
         Subscriptions = new SubscriptionClient(Http, MainBaseUrl, Auth);
         Analytics = new AnalyticsService(Http, MainBaseUrl, Tokens, AppVersion);
-        LocalModelPath = Path.Combine(dataDir, "models", "ggml-base.bin");
+        LocalModel = localModel;
+        LocalModelPath = Path.Combine(dataDir, "models", localModel.FileName);
         Pipeline = new DictationPipeline(new SttClient(Http, () => Settings.EffectiveSystemPrompt),
             new BackendSelector(Http, MainBaseUrl), Tokens, new WhisperLocalRecognizer(LocalModelPath));
         Recorder = new AudioRecorder(microphoneWav);
@@ -45,12 +46,14 @@ public sealed class AppServices
 
     /// <summary>
     /// Builds the services. Unset arguments come from the environment: CALVINIX_DATA_DIR,
-    /// CALVINIX_API_URL (default <see cref="ProductionBaseUrl"/>), CALVINIX_MIC_WAV.
+    /// CALVINIX_API_URL (default <see cref="ProductionBaseUrl"/>), CALVINIX_MIC_WAV; the local model is
+    /// <see cref="WhisperModel.Base"/>.
     /// </summary>
-    public static AppServices Create(string? dataDir = null, string? mainBaseUrl = null, string? microphoneWav = null) =>
+    public static AppServices Create(string? dataDir = null, string? mainBaseUrl = null, string? microphoneWav = null,
+        WhisperModel? localModel = null) =>
         new(dataDir ?? DefaultDataDir,
             mainBaseUrl ?? (Environment.GetEnvironmentVariable("CALVINIX_API_URL") is { Length: > 0 } url ? url : ProductionBaseUrl),
-            microphoneWav ?? Environment.GetEnvironmentVariable("CALVINIX_MIC_WAV"));
+            microphoneWav ?? Environment.GetEnvironmentVariable("CALVINIX_MIC_WAV"), localModel ?? WhisperModel.Base);
 
     public string DataDir { get; }
     public string MainBaseUrl { get; }
@@ -65,6 +68,9 @@ public sealed class AppServices
     public IDictationPipeline Pipeline { get; }
     public AudioRecorder Recorder { get; }
     public UpdateService Updates { get; }
+
+    /// <summary>The local Whisper model offered for download.</summary>
+    public WhisperModel LocalModel { get; }
 
     /// <summary>Where the local Whisper model lives once downloaded.</summary>
     public string LocalModelPath { get; }

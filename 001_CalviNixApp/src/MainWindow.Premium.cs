@@ -30,9 +30,10 @@ public partial class MainWindow
     private DispatcherTimer? _renewalTimer;
     private bool _relinkShown;
 
-    /// <summary>First show: profile, minimum version, plans, the welcome page, the renewal check.</summary>
+    /// <summary>First show: updates, the welcome page, minimum version, profile, plans, the renewal check.</summary>
     private async Task OnShownAsync()
     {
+        await StartUpdatesAsync();
         var welcome = new WelcomeAttribution(_svc.KeyValueStore);
         if (welcome.ShouldOpen())
         {

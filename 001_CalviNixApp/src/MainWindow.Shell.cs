@@ -50,7 +50,7 @@ public partial class MainWindow
         StatCards.ItemsPanel = new FuncTemplate<Panel?>(StatCardTemplates.BuildStatPanel);
         InsightsStatCards.ItemTemplate = new FuncDataTemplate<StatCardItem>((_, _) => BuildStatCard());
         BuildPlanTemplate();
-        _selectedPlanId = SubscriptionCatalog.Default.Id;
+        InitializeSettingsPage();
 
         MicButton.Clicked += ToggleRecord;
         _svc.Recorder.LevelChanged += db => Dispatcher.UIThread.Post(() => _hud?.SetLevel(db));

@@ -12,6 +12,11 @@ namespace CalviNix.Core;
 /// <param name="ExpectedSha256">Ожидаемый SHA-256; пусто — сверка пропускается.</param>
 public sealed record WhisperModel(string DisplayName, string FileName, string Url, string ExpectedSha256)
 {
+    /// <summary>Многоязычная модель base (≈141 МБ) из репозитория whisper.cpp.</summary>
+    public static readonly WhisperModel Base = new("Whisper Base", "ggml-base.bin",
+        "https://huggingface.co/ggerganov/whisper.cpp/resolve/main/ggml-base.bin",
+        "60ed5bc3dd14eea856493d334349b405782ddcaf0028d4b5df4088345fba2efe");
+
     public bool HasExpectedSha256 => !string.IsNullOrWhiteSpace(ExpectedSha256);
 }
 
