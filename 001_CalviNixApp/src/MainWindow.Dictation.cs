@@ -51,7 +51,7 @@ public partial class MainWindow
                 return;
             case RecordingDecision.BlockDailyLimit:
                 StatusLabel.Text = RecordingGate.DailyLimitText(_subscription!, now);
-                _hud?.ShowMessage("Дневной лимит исчерпан", RecordingGate.DailyLimitHudBody(_subscription!, now), icon: "⏳");
+                _hud?.ShowMessage("Дневной лимит исчерпан", RecordingGate.DailyLimitHudBody(_subscription!, now));
                 return;
             case RecordingDecision.WarnLowBalance:
                 ShowNudge(NudgeContent.For(NudgeKind.LowBalance), null);

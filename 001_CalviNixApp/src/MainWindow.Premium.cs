@@ -145,19 +145,23 @@ public partial class MainWindow
 
     private async void OnApplyPromo(object? sender, RoutedEventArgs e)
     {
-        var token = _svc.Tokens.GetToken();
-        if (string.IsNullOrEmpty(token))
-        {
-            ShowPremiumStatus("Сначала войдите в аккаунт");
-            ShowLogin();
-            return;
-        }
+        if (TokenOrSignIn() is not { } token) return;
         var code = (PromoBox.Text ?? "").Trim();
         _promoPercent = await _svc.Subscriptions.CheckPromoAsync(token, code, "premium");
         _promoCode = _promoPercent > 0 ? code : null;
         ShowPremiumStatus(_promoPercent > 0 ? $"Промокод применён: −{_promoPercent}%" : "Промокод не подошёл");
         _svc.Analytics.Track("promo_checked", new() { ["valid"] = _promoPercent > 0, ["percent"] = _promoPercent });
         RenderPlans();
+    }
+
+    /// <summary>The token, or null after asking the user to sign in first.</summary>
+    private string? TokenOrSignIn()
+    {
+        var token = _svc.Tokens.GetToken();
+        if (!string.IsNullOrEmpty(token)) return token;
+        ShowPremiumStatus("Сначала войдите в аккаунт");
+        ShowLogin();
+        return null;
     }
 
     private void ShowPremiumStatus(string text)
@@ -169,13 +173,7 @@ public partial class MainWindow
     /// <summary>Creates the payment, opens it in the browser and waits for the plan to become active.</summary>
     private async void OnBuy(object? sender, RoutedEventArgs e)
     {
-        var token = _svc.Tokens.GetToken();
-        if (string.IsNullOrEmpty(token))
-        {
-            ShowPremiumStatus("Сначала войдите в аккаунт");
-            ShowLogin();
-            return;
-        }
+        if (TokenOrSignIn() is not { } token) return;
         var planId = _selectedPlanId;
         var (ok, reason) = SubscriptionCatalog.Availability(planId, _subscription?.IsActive(DateTimeOffset.UtcNow) == true ? _subscription.Plan : null);
         if (!ok)

@@ -51,9 +51,9 @@ public sealed class AnalyticsService
         return version.Trim();
     }
 
-    public string BuildPayload(string eventName, IReadOnlyDictionary<string, object?>? props)
+    public string BuildPayload(string eventName, IReadOnlyDictionary<string, object>? props)
     {
-        var merged = new Dictionary<string, object?>
+        var merged = new Dictionary<string, object>
         {
             ["os_version"] = _osVersion,
             ["cpu_arch"] = _arch,
@@ -77,7 +77,7 @@ public sealed class AnalyticsService
     /// <summary>
     /// Not awaited: the caller returns at once and any failure stays inside SendAsync.
     /// </summary>
-    public void Track(string eventName, Dictionary<string, object?>? props = null)
+    public void Track(string eventName, Dictionary<string, object>? props = null)
         => _ = SendAsync(eventName, props);
 
     /// <summary>Build the JSON body for an error report. Truncates message to 1000 characters.</summary>
@@ -128,7 +128,7 @@ public sealed class AnalyticsService
         catch { }
     }
 
-    private async Task SendAsync(string eventName, IReadOnlyDictionary<string, object?>? props)
+    private async Task SendAsync(string eventName, IReadOnlyDictionary<string, object>? props)
     {
         try
         {
