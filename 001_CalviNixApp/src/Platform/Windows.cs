@@ -16,6 +16,7 @@ public static class WindowsUriScheme
     [SupportedOSPlatform("windows")]
     public static void Register(string scheme)
     {
+        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("Реестр есть только в Windows");
         var exe = Environment.ProcessPath ?? throw new InvalidOperationException("Путь к программе неизвестен");
         using var key = Registry.CurrentUser.CreateSubKey($@"Software\Classes\{scheme}");
         key.SetValue("", $"URL:{scheme} Protocol");
