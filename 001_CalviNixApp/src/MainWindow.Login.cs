@@ -83,6 +83,7 @@ public partial class MainWindow
         {
             LoginCallButton.IsVisible = false;
             LoginCallHint.IsVisible = false;
+            LoginCodeBox.Text = "";
         }
     }
 
@@ -401,6 +402,14 @@ public partial class MainWindow
         _subscription = null;
         _balance = null;
         _trialExpires = null;
+        _promoPercent = 0;
+        _promoCode = null;
+        PromoBox.Text = "";
+        ShowPremiumStatus("");
+        _offer = null;
+        SubscriptionCatalog.ResetPersonalOffer();
+        UpdateOfferBanner();
+        RenderPlans();
         AccountLabel.Text = "";
         SignOutButton.IsVisible = false;
         UpdateSubscriptionCard();

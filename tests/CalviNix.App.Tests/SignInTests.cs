@@ -49,9 +49,22 @@ public class SignInTests
         Assert.Equal(CalviNix.Core.PhoneFormatter.Format(phone), Get<TextBlock>(w, "AccountLabel").Text);
         Assert.True(svc.Settings.IsOnboarded);
 
+        // The account that leaves takes its promo code, status, personal offer and used code with it.
+        Click(w, "NavPremium");
+        await Until(() => Get<Border>(w, "OfferBanner").IsVisible);
+        Get<TextBox>(w, "PromoBox").Text = "START20";
+        Click(ButtonWithText(w, "Применить"));
+        await Until(() => Get<TextBlock>(w, "PremiumStatus").Text == "Промокод применён: −20%");
         Click(w, "SignOutButton");
         Assert.Null(svc.Tokens.GetToken());
         Assert.True(Get<Grid>(w, "LoginOverlay").IsVisible);
+        Assert.Equal("", Get<TextBox>(w, "PromoBox").Text);
+        Assert.False(Get<TextBlock>(w, "PremiumStatus").IsVisible);
+        Assert.False(Get<Border>(w, "OfferBanner").IsVisible);
+        Assert.Equal("790 ₽", ((IEnumerable<PlanItem>)Get<ItemsControl>(w, "PlansList").ItemsSource!).Single(p => p.Id == "premium_monthly").Price);
+        await SendPhoneAsync(w);
+        await Until(() => Get<StackPanel>(w, "LoginCodePanel").IsVisible);
+        Assert.Equal("", Get<TextBox>(w, "LoginCodeBox").Text);
         w.Close();
     }
 
