@@ -62,6 +62,9 @@ public static class AppTestKit
     public static void ClickMic(MainWindow w) =>
         Click(Get<Controls.BigMicButton>(w, "MicButton").FindControl<Button>("Btn")!);
 
+    /// <summary>The plan cards the premium page shows.</summary>
+    public static List<PlanItem> Plans(MainWindow w) => ((IEnumerable<PlanItem>)Get<ItemsControl>(w, "PlansList").ItemsSource!).ToList();
+
     /// <summary>The button showing <paramref name="text"/> (a button without a name).</summary>
     public static Button ButtonWithText(Visual root, string text) =>
         root.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.Content as string == text)

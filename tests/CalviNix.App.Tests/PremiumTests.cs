@@ -16,8 +16,6 @@ public class PremiumTests
 
     public PremiumTests(StubServerFixture stub) => _stub = stub;
 
-    private static List<PlanItem> Plans(MainWindow w) => ((IEnumerable<PlanItem>)Get<ItemsControl>(w, "PlansList").ItemsSource!).ToList();
-
     private static async Task<MainWindow> PremiumPageAsync(AppServices svc)
     {
         var w = await OpenAsync(svc);

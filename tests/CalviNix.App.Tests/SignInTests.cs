@@ -61,7 +61,7 @@ public class SignInTests
         Assert.Equal("", Get<TextBox>(w, "PromoBox").Text);
         Assert.False(Get<TextBlock>(w, "PremiumStatus").IsVisible);
         Assert.False(Get<Border>(w, "OfferBanner").IsVisible);
-        Assert.Equal("790 ₽", ((IEnumerable<PlanItem>)Get<ItemsControl>(w, "PlansList").ItemsSource!).Single(p => p.Id == "premium_monthly").Price);
+        Assert.Equal("790 ₽", Plans(w).Single(p => p.Id == "premium_monthly").Price);
         await SendPhoneAsync(w);
         await Until(() => Get<StackPanel>(w, "LoginCodePanel").IsVisible);
         Assert.Equal("", Get<TextBox>(w, "LoginCodeBox").Text);
