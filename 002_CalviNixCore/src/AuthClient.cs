@@ -394,7 +394,7 @@ public sealed class AuthClient
         for (var i = 0; i < attempts; i++)
         {
             try { return await _http.SendAsync(make(), ct).ConfigureAwait(false); }
-            catch (Exception ex) when (IsTransientNet(ex))
+            catch (Exception ex) when (IsTransientNet(ex) && !ct.IsCancellationRequested)
             {
                 last = ex;
                 if (i < attempts - 1) await Task.Delay(TimeSpan.FromMilliseconds(500 * (i + 1)), ct).ConfigureAwait(false);
@@ -405,8 +405,8 @@ public sealed class AuthClient
 
     /// <summary>
     /// TaskCanceledException and OperationCanceledException count as transient, so a timeout inside
-    /// HttpClient is retried. A cancel from the caller's token ends the loop anyway, because
-    /// Task.Delay with that token throws out of the catch block, and so does the last attempt.
+    /// HttpClient is retried. A cancel from the caller's token is not caught by the retry loop and
+    /// leaves it as OperationCanceledException, on any attempt.
     /// </summary>
     private static bool IsTransientNet(Exception ex) =>
         ex is HttpRequestException || ex is TaskCanceledException || ex is OperationCanceledException
