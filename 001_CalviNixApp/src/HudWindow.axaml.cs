@@ -182,10 +182,10 @@ public partial class HudWindow : Window
             if (screen is null) return;
             var wa = screen.WorkingArea;
 
-            // Ширина/высота окна по контенту.
-            int w = (int)(Bounds.Width > 0 ? Bounds.Width : 140);
+            // Ширина/высота окна по контенту, в физических пикселях, как и WorkingArea.
+            int w = (int)((Bounds.Width > 0 ? Bounds.Width : 140) * screen.Scaling);
             // Before the first layout Bounds is zero, so fallback sizes are used.
-            int h = (int)(Bounds.Height > 0 ? Bounds.Height : 34);
+            int h = (int)((Bounds.Height > 0 ? Bounds.Height : 34) * screen.Scaling);
 
             // Центрируем по горизонтали, прижимаем к нижней границе.
             int x = wa.X + (wa.Width - w) / 2;
